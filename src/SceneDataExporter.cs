@@ -167,9 +167,8 @@ namespace WebGLPublisher
         /// </summary>
         private static void ExportMeshToOBJ(Mesh mesh, string filePath)
         {
-            // This overwrites any existing file at the path. The culture-dependent float
-            // formatting in the interpolated strings below can produce commas as decimal
-            // separators on some locales.
+            // This overwrites any existing file at the path. Numbers are written culture-invariant,
+            // so the decimal separator is always a dot, as OBJ readers expect.
             using (StreamWriter sw = new StreamWriter(filePath))
             {
                 sw.WriteLine("# Exported from Unity");
@@ -180,7 +179,7 @@ namespace WebGLPublisher
                 foreach (Vector3 vertex in mesh.vertices)
                 {
                     // Unity使用左手坐标系，需要翻转X轴转换为右手坐标系
-                    sw.WriteLine($"v {-vertex.x} {vertex.y} {vertex.z}");
+                    sw.WriteLine(System.FormattableString.Invariant($"v {-vertex.x} {vertex.y} {vertex.z}"));
                 }
 
                 // 导出法线
@@ -188,7 +187,7 @@ namespace WebGLPublisher
                 {
                     foreach (Vector3 normal in mesh.normals)
                     {
-                        sw.WriteLine($"vn {-normal.x} {normal.y} {normal.z}");
+                        sw.WriteLine(System.FormattableString.Invariant($"vn {-normal.x} {normal.y} {normal.z}"));
                     }
                 }
 
@@ -197,7 +196,7 @@ namespace WebGLPublisher
                 {
                     foreach (Vector2 uv in mesh.uv)
                     {
-                        sw.WriteLine($"vt {uv.x} {uv.y}");
+                        sw.WriteLine(System.FormattableString.Invariant($"vt {uv.x} {uv.y}"));
                     }
                 }
 
