@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using UnityEngine;
@@ -26,13 +27,23 @@ namespace UnityEditor
             foreach (Type type in types.Where(t => t.IsDefined(typeof(InitializeOnLoadAttribute), false)))
             {
                 if (Initialized.Add(type)) Run(() => RuntimeHelpers.RunClassConstructor(type.TypeHandle));
-                else Run(() => type.TypeInitializer?.Invoke(null, null));
+                else Run(() => RunStaticConstructorAgain(type));
             }
             foreach (MethodInfo method in types.SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                          .Where(m => m.IsDefined(typeof(InitializeOnLoadMethodAttribute), false)))
             {
                 Run(() => method.Invoke(null, null));
             }
+        }
+
+        /// <summary>The runtime runs a static constructor once, so its body is called directly.</summary>
+        private static void RunStaticConstructorAgain(Type type)
+        {
+            DynamicMethod reload = new DynamicMethod("Reload", null, Type.EmptyTypes, type.Module, true);
+            ILGenerator il = reload.GetILGenerator();
+            il.Emit(OpCodes.Call, type.TypeInitializer);
+            il.Emit(OpCodes.Ret);
+            ((Action)reload.CreateDelegate(typeof(Action)))();
         }
 
         /// <summary>The enabled button or toggle of that name is clicked during the next draw.</summary>

@@ -73,8 +73,14 @@ namespace UnityEngine
 
         internal static bool Button(string label) => Record("button", label) == ClickedControl && GUI.enabled;
 
-        internal static bool Toggle(bool value, string label) =>
-            (Record(value ? "toggle on" : "toggle off", label) == ClickedControl && GUI.enabled) != value;
+        /// <summary>The line shows the value the toggle returns in this draw.</summary>
+        internal static bool Toggle(bool value, string label)
+        {
+            int index = Record("toggle", label);
+            bool result = (index == ClickedControl && GUI.enabled) != value;
+            Controls[index].Kind = result ? "toggle on" : "toggle off";
+            return result;
+        }
 
         /// <summary>A field without a label takes the text of the label drawn just before it.</summary>
         internal static string Field(string kind, string label, string text)

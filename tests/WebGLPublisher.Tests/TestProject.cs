@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using EditorHost;
 using UnityEditor;
 using WebGLPublisher;
 using Xunit;
@@ -9,7 +11,7 @@ using Xunit;
 
 namespace WebGLPublisher.Tests
 {
-    /// <summary>A fresh project folder as the current directory and a fresh home for EditorPrefs, for each test.</summary>
+    /// <summary>For each test, a fresh home for EditorPrefs and a fresh project, opened by the editor host with its demo scene.</summary>
     public abstract class TestProject : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "webgl-publisher-tests", Guid.NewGuid().ToString("N"));
@@ -19,12 +21,31 @@ namespace WebGLPublisher.Tests
         protected TestProject()
         {
             Project = Path.Combine(root, "project");
-            Directory.CreateDirectory(Path.Combine(Project, "Assets"));
-            Directory.CreateDirectory(Path.Combine(Project, "ProjectSettings"));
             Environment.SetEnvironmentVariable("HOME", Path.Combine(root, "home"));
-            Directory.SetCurrentDirectory(Project);
+            Answer();
+            Program.OpenProject(Project);
             SecureConfig.ClearCache();
             ApiConfigManager.ClearCache();
+        }
+
+        /// <summary>The lines that the next dialogs and panels read; after them every dialog answers false.</summary>
+        protected static void Answer(params string[] lines) => Console.SetIn(new StringReader(string.Join("\n", lines) + "\n"));
+
+        /// <summary>A later start of the editor, the welcome question answered "no" before.</summary>
+        protected static void StartEditor()
+        {
+            EditorPrefs.SetBool("SeltaLin_FirstImport", true);
+            EditorPrefs.SetBool("SeltaLin_AutoOpen", false);
+            Program.LoadPlugin();
+        }
+
+        /// <summary>As the host's click: queued, drawn, one editor frame run; returns the drawn controls.</summary>
+        protected static List<string> Click(string name)
+        {
+            EditorDriver.QueueClick(name);
+            List<string> controls = EditorDriver.Draw();
+            EditorDriver.RunFrame();
+            return controls;
         }
 
         public virtual void Dispose()
