@@ -697,6 +697,10 @@ namespace WebGLPublisher
             {
                 Application.OpenURL("https://portal.example/");
             }
+            if (GUILayout.Button("测试连接", GUILayout.Height(30)))
+            {
+                TestConnection();
+            }
             
             GUILayout.Space(20);
             

@@ -31,12 +31,26 @@ namespace WebGLPublisher.Tests
         /// <summary>The lines that the next dialogs and panels read; after them every dialog answers false.</summary>
         protected static void Answer(params string[] lines) => Console.SetIn(new StringReader(string.Join("\n", lines) + "\n"));
 
-        /// <summary>A later start of the editor, the welcome question answered "no" before.</summary>
+        /// <summary>A later start of the editor: the welcome question answered "no" and updates checked today.</summary>
         protected static void StartEditor()
         {
             EditorPrefs.SetBool("SeltaLin_FirstImport", true);
             EditorPrefs.SetBool("SeltaLin_AutoOpen", false);
+            EditorPrefs.SetString("WebGLPublisher_LastUpdateCheck", DateTime.Now.Ticks.ToString());
             Program.LoadPlugin();
+        }
+
+        protected static void OpenPublisher()
+        {
+            StartEditor();
+            EditorApplication.ExecuteMenuItem("Window/IxmeRen ARBox Publisher");
+        }
+
+        /// <summary>Runs editor frames until the plug-in is idle, then draws the focused window.</summary>
+        protected static List<string> WaitAndDraw()
+        {
+            Assert.True(EditorDriver.WaitUntilIdle(TimeSpan.FromMinutes(1)));
+            return EditorDriver.Draw();
         }
 
         /// <summary>As the host's click: queued, drawn, one editor frame run; returns the drawn controls.</summary>
