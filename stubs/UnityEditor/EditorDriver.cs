@@ -64,14 +64,13 @@ namespace UnityEditor
                 if (queuedClick != null) GUIRecorder.ClickedControl = Find(queuedClick, "button", "toggle");
                 foreach (KeyValuePair<string, string> text in QueuedText)
                 {
-                    int index = Find(text.Key, "text", "password", "textarea");
-                    if (index >= 0) GUIRecorder.TypedText[index] = text.Value;
+                    GUIRecorder.TypedText[Find(text.Key, "text", "password", "textarea")] = text.Value;
                 }
             }
             queuedClick = null;
             QueuedText.Clear();
             DrawOnce(window);
-            GUIRecorder.ClickedControl = -1;
+            GUIRecorder.ClickedControl = default;
             GUIRecorder.TypedText.Clear();
             return GUIRecorder.Controls.Select(GUIRecorder.Line).ToList();
         }
@@ -83,14 +82,14 @@ namespace UnityEditor
         }
 
         /// <summary>The last control whose label equals the name, else the first whose label holds it.</summary>
-        private static int Find(string name, params string[] kinds)
+        private static (string, int) Find(string name, params string[] kinds)
         {
             List<GUIRecorder.Control> controls = GUIRecorder.Controls;
             bool Fits(GUIRecorder.Control c) => kinds.Any(k => c.Kind.StartsWith(k));
             int index = controls.FindLastIndex(c => Fits(c) && c.Label == name);
             if (index < 0) index = controls.FindIndex(c => Fits(c) && c.Label.Contains(name));
             if (index < 0) Console.WriteLine($"[Editor] no control named '{name}'");
-            return index;
+            return index < 0 ? default : (controls[index].Label, controls[index].Occurrence);
         }
 
         public static void RunFrame()

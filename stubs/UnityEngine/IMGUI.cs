@@ -2,6 +2,7 @@
 // Unity rebuilt. No pixels: each control drawn is recorded as one line for the editor host, and
 // queued clicks and text reach the code the IMGUI way, as return values during OnGUI.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -46,15 +47,17 @@ namespace UnityEngine
     /// <summary>The controls of the OnGUI being drawn, and the input queued for them.</summary>
     internal static class GUIRecorder
     {
+        /// <summary>A control is known by its label and how many drawn before it bear the same label.</summary>
         internal sealed class Control
         {
             public string Kind, Label, Value;
+            public int Occurrence;
             public bool Enabled;
         }
 
         internal static readonly List<Control> Controls = new List<Control>();
-        internal static readonly Dictionary<int, string> TypedText = new Dictionary<int, string>();
-        internal static int ClickedControl = -1;
+        internal static readonly Dictionary<(string, int), string> TypedText = new Dictionary<(string, int), string>();
+        internal static (string, int) ClickedControl;
         private static string lastLabel = "";
 
         internal static void Begin()
@@ -67,17 +70,20 @@ namespace UnityEngine
         internal static int Record(string kind, string label, string value = null)
         {
             if (kind == "label") lastLabel = label;
-            Controls.Add(new Control { Kind = kind, Label = label ?? "", Value = value, Enabled = GUI.enabled });
+            label = label ?? "";
+            Controls.Add(new Control { Kind = kind, Label = label, Value = value, Enabled = GUI.enabled, Occurrence = Controls.Count(c => c.Label == label) });
             return Controls.Count - 1;
         }
 
-        internal static bool Button(string label) => Record("button", label) == ClickedControl && GUI.enabled;
+        private static bool Clicked(int index) => GUI.enabled && (Controls[index].Label, Controls[index].Occurrence) == ClickedControl;
+
+        internal static bool Button(string label) => Clicked(Record("button", label));
 
         /// <summary>The line shows the value the toggle returns in this draw.</summary>
         internal static bool Toggle(bool value, string label)
         {
             int index = Record("toggle", label);
-            bool result = (index == ClickedControl && GUI.enabled) != value;
+            bool result = Clicked(index) != value;
             Controls[index].Kind = result ? "toggle on" : "toggle off";
             return result;
         }
@@ -87,7 +93,7 @@ namespace UnityEngine
         {
             string shown = kind == "password" && !string.IsNullOrEmpty(text) ? "***" : text;
             int index = Record(kind, label ?? lastLabel, shown);
-            return GUI.enabled && TypedText.TryGetValue(index, out string typed) ? typed : text;
+            return GUI.enabled && TypedText.TryGetValue((Controls[index].Label, Controls[index].Occurrence), out string typed) ? typed : text;
         }
 
         internal static string Line(Control c) =>

@@ -14,7 +14,8 @@ namespace WebGLPublisher.Tests
     /// <summary>For each test, a fresh home for EditorPrefs and a fresh project, opened by the editor host with its demo scene.</summary>
     public abstract class TestProject : IDisposable
     {
-        private readonly string root = Path.Combine(Path.GetTempPath(), "webgl-publisher-tests", Guid.NewGuid().ToString("N"));
+        private static readonly string TestsRoot = Path.Combine(Path.GetTempPath(), "webgl-publisher-tests");
+        private readonly string root = Path.Combine(TestsRoot, Guid.NewGuid().ToString("N"));
         private readonly string previousDirectory = Directory.GetCurrentDirectory();
         protected readonly string Project;
 
@@ -22,6 +23,7 @@ namespace WebGLPublisher.Tests
         {
             Project = Path.Combine(root, "project");
             Environment.SetEnvironmentVariable("HOME", Path.Combine(root, "home"));
+            Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(root, "tmp")).FullName);
             Answer();
             Program.OpenProject(Project);
             SecureConfig.ClearCache();
