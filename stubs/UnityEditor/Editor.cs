@@ -54,7 +54,7 @@ namespace UnityEditor
     public static class EditorPrefs
     {
         private static string FilePath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".unity-stand-in", "EditorPrefs.json");
+            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), ".unity-stand-in", "EditorPrefs.json");
 
         private static Dictionary<string, JsonElement> Load() => File.Exists(FilePath)
             ? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(FilePath))

@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 
 namespace WebGLPublisher.Tests
@@ -37,11 +40,28 @@ namespace WebGLPublisher.Tests
                 SecureConfig.EncryptConfig(SecureConfig.GetLoginRoute()), SecureConfig.EncryptConfig(SecureConfig.GetUploadRoute()));
         }
 
-        protected void StartServer()
+        /// <summary>A copy of the server's data offering only these versions.</summary>
+        protected string DataWithVersions(params string[] versions)
+        {
+            string copy = Path.Combine(Project, "..", "data");
+            foreach (string file in Directory.GetFiles(Data, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(copy, Path.GetRelativePath(Data, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            JsonArray offered = (JsonArray)JsonNode.Parse(File.ReadAllText(Path.Combine(Data, "versions.json")), null,
+                new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip });
+            File.WriteAllText(Path.Combine(copy, "versions.json"),
+                new JsonArray(offered.Where(v => versions.Contains((string)v["version"])).Select(v => v.DeepClone()).ToArray()).ToJsonString());
+            return copy;
+        }
+
+        protected void StartServer(string data = null)
         {
             server = PlatformServer.Program.Create(new[]
             {
-                "--urls", Address, "--data", Data, "--storage", Storage, "--Logging:LogLevel:Default=Warning"
+                "--urls", Address, "--data", data ?? Data, "--storage", Storage, "--Logging:LogLevel:Default=Warning"
             });
             server.StartAsync().Wait();
         }
