@@ -23,7 +23,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value) => active = value;
@@ -107,7 +106,6 @@ namespace UnityEngine
         public float GetFloat(string name) => properties.TryGetValue(name, out object v) ? (float)v : 0f;
         public Texture GetTexture(string name) => properties.TryGetValue(name, out object v) ? (Texture)v : null;
         public void SetColor(string name, Color value) => properties[name] = value;
-        public void SetFloat(string name, float value) => properties[name] = value;
         public void SetTexture(string name, Texture value) => properties[name] = value;
     }
 

@@ -12,7 +12,7 @@ namespace UnityEngine
 
     public enum RenderTextureFormat { ARGB32 = 0 }
 
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum ScaleMode { ScaleToFit = 2 }
 
     public class Texture : Object
     {

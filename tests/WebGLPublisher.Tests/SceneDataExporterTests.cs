@@ -31,6 +31,9 @@ namespace WebGLPublisher.Tests
             material.SetTexture("_MainTex", new Texture2D(2, 2) { name = "CheckerTex" });
             quad.AddComponent<MeshRenderer>().sharedMaterials = new[] { material };
             new GameObject("Child").transform.SetParent(quad.transform);
+            GameObject hidden = new GameObject("Hidden");
+            hidden.SetActive(false);
+            new GameObject("Under Hidden").transform.SetParent(hidden.transform);
             if (path != null) EditorSceneManager.SaveScene(scene, path);
         }
 
