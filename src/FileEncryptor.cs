@@ -35,7 +35,11 @@ namespace WebGLPublisher
                 return 0;
             }
 
-            byte[] keyBytes = SHA256.HashData(Encoding.UTF8.GetBytes(encryptionKey ?? DefaultEncryptionKey));
+            byte[] keyBytes;
+            using (SHA256 sha256 = SHA256.Create())
+            {
+                keyBytes = sha256.ComputeHash(Encoding.UTF8.GetBytes(encryptionKey ?? DefaultEncryptionKey));
+            }
             int encryptedCount = 0;
             foreach (string file in Directory.GetFiles(buildFolderPath))
             {
