@@ -393,12 +393,12 @@ namespace WebGLPublisher
             
             yield return new WaitForSeconds(0.5f);
             
+            // 备份当前版本到 Assets 同级目录
+            string currentPath = "Assets/SeltaLin";
+            string backupPath = "SeltaLin_Backup_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
+            
             try
             {
-                // 备份当前版本到 Assets 同级目录
-                string currentPath = "Assets/SeltaLin";
-                string backupPath = "SeltaLin_Backup_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
-                
                 statusMessage = "正在备份当前版本...";
                 
                 // 移动（重命名）当前版本文件夹到项目根目录
@@ -444,6 +444,14 @@ namespace WebGLPublisher
                 statusMessage = $"❌ 安装失败: {ex.Message}";
                 isDownloading = false;
                 Debug.LogError($"[插件更新] 安装失败: {ex.Message}");
+                
+                // 恢复备份的旧版本，删除临时文件
+                if (Directory.Exists(backupPath))
+                {
+                    if (Directory.Exists(currentPath)) Directory.Delete(currentPath, true);
+                    Directory.Move(backupPath, currentPath);
+                }
+                File.Delete(tempPath);
                 EditorUtility.DisplayDialog("安装失败", $"安装失败：{ex.Message}\n\n请手动安装或联系技术支持", "确定");
             }
         }

@@ -82,7 +82,7 @@ namespace WebGLPublisher
                 name = obj.name,
                 position = SerializeVector3(obj.transform.position),
                 rotation = SerializeQuaternion(obj.transform.rotation),
-                scale = SerializeVector3(obj.transform.localScale),
+                scale = SerializeVector3(obj.transform.lossyScale),
                 layer = obj.layer,
                 tag = obj.tag
             };
@@ -207,9 +207,10 @@ namespace WebGLPublisher
 
                 for (int i = 0; i < triangles.Length; i += 3)
                 {
+                    // 翻转X轴会改变手性，交换后两个顶点以保持面的朝向
                     int i1 = triangles[i] + 1;
-                    int i2 = triangles[i + 1] + 1;
-                    int i3 = triangles[i + 2] + 1;
+                    int i2 = triangles[i + 2] + 1;
+                    int i3 = triangles[i + 1] + 1;
 
                     // The face format must match the attribute lines written above: v/vt/vn, v/vt,
                     // v//vn, or v alone.

@@ -55,7 +55,7 @@ namespace WebGLPublisher
         public static string GetLoginRoute()
         {
             LoadConfigIfNeeded();
-            return cachedLoginRoute ?? "/wp-json/hub/api/aruser_login";
+            return string.IsNullOrEmpty(cachedLoginRoute) ? "/wp-json/hub/api/aruser_login" : cachedLoginRoute;
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace WebGLPublisher
         public static string GetUploadRoute()
         {
             LoadConfigIfNeeded();
-            return cachedUploadRoute ?? "/wp-json/hub/api/publishARPost";
+            return string.IsNullOrEmpty(cachedUploadRoute) ? "/wp-json/hub/api/publishARPost" : cachedUploadRoute;
         }
 
         /// <summary>

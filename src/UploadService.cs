@@ -40,8 +40,17 @@ namespace WebGLPublisher
 
     public class AcceptAllCertificatesHandler : CertificateHandler
     {
+        private readonly string host;
+
+        /// <param name="host">请求的主机名，证书必须为它签发</param>
+        public AcceptAllCertificatesHandler(string host)
+        {
+            this.host = host;
+        }
+
         /// <summary>
-        /// Accepts a certificate only if its chain builds; empty or unparsable data is refused.
+        /// Accepts a certificate only if its chain builds and its DNS name is the request's host;
+        /// empty or unparsable data is refused.
         /// </summary>
         protected override bool ValidateCertificate(byte[] certificateData)
         {
@@ -56,7 +65,8 @@ namespace WebGLPublisher
                 // Revocation is not checked, so a chain is judged only on its path to a known
                 // root.
                 chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                return chain.Build(certificate);
+                return chain.Build(certificate)
+                    && string.Equals(certificate.GetNameInfo(X509NameType.DnsName, false), host, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception)
             {

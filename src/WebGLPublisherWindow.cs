@@ -1414,9 +1414,9 @@ namespace WebGLPublisher
             StringBuilder config = new StringBuilder();
             config.AppendLine("{");
             config.AppendLine("  \"type\": \"unity-webgl\",");
-            config.AppendLine($"  \"projectName\": \"{projectName}\",");
-            config.AppendLine($"  \"version\": \"{projectVersion}\",");
-            config.AppendLine($"  \"description\": \"{projectDescription.Replace("\"", "\\\"").Replace("\n", "\\n")}\",");
+            config.AppendLine($"  \"projectName\": \"{projectName.Replace("\\", "\\\\").Replace("\"", "\\\"")}\",");
+            config.AppendLine($"  \"version\": \"{projectVersion.Replace("\\", "\\\\").Replace("\"", "\\\"")}\",");
+            config.AppendLine($"  \"description\": \"{projectDescription.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n")}\",");
             config.AppendLine($"  \"buildDate\": \"{DateTime.Now:yyyy-MM-dd HH:mm:ss}\",");
             config.AppendLine($"  \"unityVersion\": \"{Application.unityVersion}\",");
             config.AppendLine($"  \"compressionFormat\": \"{compressionMode}\",");
@@ -1749,7 +1749,7 @@ namespace WebGLPublisher
             statusMessage = "正在压缩文件...";
             yield return null;
 
-            string zipPath = Path.Combine(Application.temporaryCachePath, $"{projectName}.zip");
+            string zipPath = Path.Combine(Application.temporaryCachePath, $"{SanitizeFileName(projectName)}.zip");
 
             if (File.Exists(zipPath))
             {
@@ -2735,13 +2735,13 @@ namespace WebGLPublisher
             updateStatusMessage = "下载完成，正在安装...";
             yield return new WaitForSeconds(0.5f);
 
+            string projectPath = "Assets/SeltaLin";
+            // 备份到项目根目录，而不是Assets内部
+            string backupPath = "SeltaLin_Backup_" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss");
+
             // 开始备份和解压
             try
             {
-                string projectPath = "Assets/SeltaLin";
-                // 备份到项目根目录，而不是Assets内部
-                string backupPath = "SeltaLin_Backup_" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss");
-
                 // 1. 备份当前版本
                 updateStatusMessage = "正在备份当前版本...";
                 if (System.IO.Directory.Exists(projectPath))
@@ -2789,6 +2789,14 @@ namespace WebGLPublisher
                 updateStatusMessage = $"❌ 安装失败: {e.Message}";
                 isDownloadingUpdate = false;
                 Debug.LogError($"[插件更新] 安装失败: {e.Message}");
+
+                // 恢复备份的旧版本，删除临时文件
+                if (System.IO.Directory.Exists(backupPath))
+                {
+                    if (System.IO.Directory.Exists(projectPath)) System.IO.Directory.Delete(projectPath, true);
+                    System.IO.Directory.Move(backupPath, projectPath);
+                }
+                System.IO.File.Delete(tempPath);
 
                 EditorUtility.DisplayDialog("安装失败", $"安装失败：{e.Message}\n\n请手动安装或联系技术支持", "确定");
             }

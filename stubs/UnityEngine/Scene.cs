@@ -64,6 +64,8 @@ namespace UnityEngine
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get; private set; }
+        public Vector3 lossyScale => parent == null ? localScale
+            : new Vector3(parent.lossyScale.x * localScale.x, parent.lossyScale.y * localScale.y, parent.lossyScale.z * localScale.z);
 
         /// <summary>The world position stays, as with Unity's default.</summary>
         public void SetParent(Transform newParent)

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using UnityEditor;
 using UnityEngine;
@@ -53,10 +54,10 @@ namespace WebGLPublisher.Tests
             EditorPrefs.SetString("WebGLPublisher_DisplayName", "Alice Wang");
         }
 
-        private static void Describe(string title)
+        private static void Describe(string title, string description = "一个演示场景")
         {
             EditorDriver.QueueText("应用标题:", title);
-            EditorDriver.QueueText("应用介绍:", "一个演示场景");
+            EditorDriver.QueueText("应用介绍:", description);
         }
 
         [Fact]
@@ -94,6 +95,27 @@ namespace WebGLPublisher.Tests
             }
             string screenshot = Directory.GetFiles(Path.GetTempPath(), "IxmeRen_Screenshot_*.png").Single();
             Assert.Equal(File.ReadAllBytes(screenshot), File.ReadAllBytes(Path.Combine(Storage, "1", "cover.png")));
+        }
+
+        [Fact]
+        public void TitleAndDescriptionReachThePackageAsTyped()
+        {
+            StartServer();
+            StoredLogin();
+            OpenPublisher();
+            Click("发布");
+            Describe("Demo\\AR 1/2", "C:\\demo\\ar");
+            EditorDriver.QueueText("版本号:", "1.0 \"beta\"");
+            Answer("关闭");
+            Click("发布到盒子AR平台");
+            Assert.Contains("[help] 上传成功！文章ID: 1", WaitAndDraw());
+
+            using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(Storage, "1", "ardata.zip")))
+            {
+                JsonElement model = JsonDocument.Parse(Entry(zip, "modeldata.json")).RootElement;
+                Assert.Equal(("Demo\\AR 1/2", "1.0 \"beta\"", "C:\\demo\\ar"),
+                    (model.GetProperty("projectName").GetString(), model.GetProperty("version").GetString(), model.GetProperty("description").GetString()));
+            }
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace WebGLPublisher.Tests
             {
                 name = "QuadMesh",
                 vertices = new[] { new Vector3(0.5f, -0.5f, 0.5f), new Vector3(-0.5f, -0.5f, 0.5f), new Vector3(0.5f, 0.5f, 0.5f) },
-                normals = new[] { new Vector3(0, 0, 1), new Vector3(0, 0, 1), new Vector3(0, 0, 1) },
+                normals = new[] { new Vector3(0, 0, -1), new Vector3(0, 0, -1), new Vector3(0, 0, -1) },
                 uv = new[] { new Vector2(0.25f, 0), new Vector2(1, 0), new Vector2(0, 1) },
                 triangles = new[] { 0, 1, 2 }
             };
@@ -30,6 +30,7 @@ namespace WebGLPublisher.Tests
             material.SetColor("_Color", new Color(1, 0.5f, 0));
             material.SetTexture("_MainTex", new Texture2D(2, 2) { name = "CheckerTex" });
             quad.AddComponent<MeshRenderer>().sharedMaterials = new[] { material };
+            quad.transform.localScale = new Vector3(2, 2, 2);
             new GameObject("Child").transform.SetParent(quad.transform);
             GameObject hidden = new GameObject("Hidden");
             hidden.SetActive(false);
@@ -53,10 +54,11 @@ namespace WebGLPublisher.Tests
                 string obj = File.ReadAllText(Directory.GetFiles("out/meshes", "QuadMesh_*.obj").Single());
                 Assert.Contains("v -0.5 -0.5 0.5", obj);
                 Assert.Contains("vt 0.25 0", obj);
-                Assert.Contains("f 1/1/1 2/2/2 3/3/3", obj);
+                Assert.Contains("f 1/1/1 3/3/3 2/2/2", obj);
                 Assert.Single(Directory.GetFiles("out/textures", "CheckerTex_*.png"));
                 SceneData scene = JsonUtility.FromJson<SceneData>(File.ReadAllText("out/scene_data.json"));
                 Assert.Equal(new[] { "Main Camera", "Sun", "Quad", "Child" }, scene.objects.Select(o => o.name));
+                Assert.Equal(new[] { 2f, 2f, 2f }, scene.objects.Single(o => o.name == "Child").scale);
                 ModelDataConfig models = JsonUtility.FromJson<ModelDataConfig>(File.ReadAllText("out/modeldata.json"));
                 Assert.Equal("Quad", models.models.Single().name);
                 Assert.StartsWith("textures/CheckerTex_", models.models.Single().materials.Single().texture);

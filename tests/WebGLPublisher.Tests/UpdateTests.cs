@@ -66,6 +66,38 @@ namespace WebGLPublisher.Tests
             Assert.False(File.Exists("Assets/SeltaLin/Old.txt"));
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void FailedExtractionPutsTheOldFolderBack(bool fromDailyCheck)
+        {
+            string data = DataWithVersions("1.4.6", "1.5.0");
+            File.WriteAllText(Path.Combine(data, "versions", "1.5.0", "SeltaLin.meta"), "1.5.0");
+            File.WriteAllText("Assets/SeltaLin.meta", "1.4.6");
+            File.WriteAllText("Assets/SeltaLin/Old.txt", "1.4.6");
+            StartServer(data);
+            if (fromDailyCheck)
+            {
+                EditorPrefs.SetBool("SeltaLin_FirstImport", true);
+                EditorPrefs.SetBool("SeltaLin_AutoOpen", false);
+                Answer("查看更新");
+                Program.LoadPlugin();
+            }
+            else
+            {
+                OpenUpdateTab();
+            }
+            Click("检查更新");
+            WaitAndDraw();
+
+            Answer("开始更新");
+            Click("下载并安装");
+            Assert.Contains(WaitAndDraw(), c => c.Contains("❌ 安装失败: "));
+            Assert.Equal("1.4.6", File.ReadAllText("Assets/SeltaLin/Old.txt"));
+            Assert.Empty(Directory.GetDirectories(".", "SeltaLin_Backup_*"));
+            Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "WebGLPublisher_Update.zip", SearchOption.AllDirectories));
+        }
+
         [Fact]
         public void DailyCheckAsksWhenDueAndNotAgainWithinTheDay()
         {
