@@ -2735,7 +2735,7 @@ namespace WebGLPublisher
             updateStatusMessage = "下载完成，正在安装...";
             yield return new WaitForSeconds(0.5f);
 
-            string projectPath = "Assets/SeltaLin";
+            string currentPath = "Assets/SeltaLin";
             // 备份到项目根目录，而不是Assets内部
             string backupPath = "SeltaLin_Backup_" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss");
 
@@ -2744,10 +2744,10 @@ namespace WebGLPublisher
             {
                 // 1. 备份当前版本
                 updateStatusMessage = "正在备份当前版本...";
-                if (System.IO.Directory.Exists(projectPath))
+                if (System.IO.Directory.Exists(currentPath))
                 {
                     // 移动到项目根目录
-                    System.IO.Directory.Move(projectPath, backupPath);
+                    System.IO.Directory.Move(currentPath, backupPath);
                     Debug.Log($"[插件更新] 已备份到项目根目录: {backupPath}");
                     Debug.Log($"[插件更新] 完整路径: {System.IO.Path.GetFullPath(backupPath)}");
                 }
@@ -2793,8 +2793,8 @@ namespace WebGLPublisher
                 // 恢复备份的旧版本，删除临时文件
                 if (System.IO.Directory.Exists(backupPath))
                 {
-                    if (System.IO.Directory.Exists(projectPath)) System.IO.Directory.Delete(projectPath, true);
-                    System.IO.Directory.Move(backupPath, projectPath);
+                    if (System.IO.Directory.Exists(currentPath)) System.IO.Directory.Delete(currentPath, true);
+                    System.IO.Directory.Move(backupPath, currentPath);
                 }
                 System.IO.File.Delete(tempPath);
 
